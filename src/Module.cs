@@ -1,0 +1,25 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+/// <summary>
+/// Shared state for SceneUpdate's wall-clock fallback.
+/// </summary>
+internal class Module
+{
+    /// <summary>
+    /// Bit 1 set once startTime has been recorded.
+    /// </summary>
+    public static uint initFlags;
+    /// <summary>
+    /// timeGetTime value in milliseconds captured on the first SceneUpdate.
+    /// </summary>
+    public static uint startTime;
+
+    [DllImport("winmm.dll", CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+    public static extern UInt32 timeGetTime();
+
+}
