@@ -193,10 +193,11 @@ int PerunEngineLoadGeometry(const char *path)
     fclose(f);
     if (!(o = addObject(CLSID_MESH, 0)))
         return -1;
-    const char *file = strrchr(path, '/') ? strrchr(path, '/') + 1 : path;
-    snprintf(o->name, LEN, "%s", file);
-    if (strrchr(o->name, '.'))
-        *strrchr(o->name, '.') = 0;
+    const char *folder = strrchr(path, '/');
+    snprintf(o->name, LEN, "%s", folder ? folder + 1 : path);
+    char *extension = strrchr(o->name, '.');
+    if (extension)
+        *extension = 0;
     o->count = 1;
     strcpy(o->props[0].name, "File");
     o->props[0].clsid = CLSID_CSTRING;
@@ -269,9 +270,10 @@ int PerunEngineWordToScreen(float *x, float *y)
 
 float PerunEngineGetMapHeight(float x, float y)
 {
+    Prop *height;
     for (int i = 0; i < count; i++)
         if (objects[i].clsid == CLSID_MAP)
-            return propertyOf(&objects[i], "Height") ? atof(propertyOf(&objects[i], "Height")->value) : 0;
+            return (height = propertyOf(&objects[i], "Height")) ? atof(height->value) : 0;
     return 0;
 }
 
