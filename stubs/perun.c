@@ -58,9 +58,15 @@ static Prop *property(const char *name)
     return selected < 0 ? 0 : propertyOf(&objects[selected], name);
 }
 
+/* The selected object's property at index; null with nothing selected or out of range. */
+static Prop *propertyAt(int index)
+{
+    return selected < 0 || index < 0 || index >= objects[selected].count ? 0 : &objects[selected].props[index];
+}
+
 static Prop *currentProperty(void)
 {
-    return selected < 0 || current >= objects[selected].count ? 0 : &objects[selected].props[current];
+    return propertyAt(current);
 }
 
 static void selectObject(int i)
@@ -337,7 +343,7 @@ int PerunEngineGetPropertyIndex(int *index)
 
 int PerunEngineSetPropertyIndex(int index)
 {
-    if (selected < 0 || index < 0 || index >= objects[selected].count)
+    if (!propertyAt(index))
         return -1;
     current = index;
     return 0;
@@ -381,9 +387,10 @@ int PerunEngineGetPropertyValueAsString(char *value)
 
 int PerunEngineGetPropertyValueByIndex(int index, char *value)
 {
-    if (selected < 0 || index < 0 || index >= objects[selected].count)
+    Prop *p = propertyAt(index);
+    if (!p)
         return -1;
-    strcpy(value, objects[selected].props[index].value);
+    strcpy(value, p->value);
     return 0;
 }
 
