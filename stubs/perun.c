@@ -69,6 +69,15 @@ static Prop *currentProperty(void)
     return propertyAt(current);
 }
 
+/* Copies a property's value into the caller's buffer; -1 without the property. */
+static int copyValue(Prop *p, char *value)
+{
+    if (!p)
+        return -1;
+    strcpy(value, p->value);
+    return 0;
+}
+
 static void selectObject(int i)
 {
     selected = i;
@@ -240,14 +249,15 @@ int PerunEngineCameraMove(int dir, float amount)
 
 static void stepNode(int forward)
 {
-    int nodes[MAXOBJ], n = 0;
+    Prop *nodes[MAXOBJ];
+    int n = 0;
     for (int i = 0; i < count; i++)
-        if (propertyOf(&objects[i], "Position"))
-            nodes[n++] = i;
+        if ((nodes[n] = propertyOf(&objects[i], "Position")))
+            n++;
     if (n == 0)
         return;
     node = forward ? (node + 1) % n : ((node <= 0 ? n : node) - 1) % n;
-    sscanf(propertyOf(&objects[nodes[node]], "Position")->value, "%f %f %f", &lookAt[0], &lookAt[1], &lookAt[2]);
+    sscanf(nodes[node]->value, "%f %f %f", &lookAt[0], &lookAt[1], &lookAt[2]);
 }
 
 void PerunEngineLookAtNextNode(void) { stepNode(1); }
@@ -378,29 +388,17 @@ int PerunEngineGetPropertyValue(char **value)
 
 int PerunEngineGetPropertyValueAsString(char *value)
 {
-    Prop *p = currentProperty();
-    if (!p)
-        return -1;
-    strcpy(value, p->value);
-    return 0;
+    return copyValue(currentProperty(), value);
 }
 
 int PerunEngineGetPropertyValueByIndex(int index, char *value)
 {
-    Prop *p = propertyAt(index);
-    if (!p)
-        return -1;
-    strcpy(value, p->value);
-    return 0;
+    return copyValue(propertyAt(index), value);
 }
 
 int PerunEngineGetPropertyValueByName(const char *name, char *value)
 {
-    Prop *p = property(name);
-    if (!p)
-        return -1;
-    strcpy(value, p->value);
-    return 0;
+    return copyValue(property(name), value);
 }
 
 int PerunEngineSetPropertyValue(const char *value)
@@ -490,7 +488,7 @@ int PerunEngineSwap(const char *name, int idx1, int idx2)
 
 void PerunEngineGetObjectsFileExtension(int clsid, char *fileExt)
 {
-    sprintf(fileExt, ".%s", clsid >= -1 && clsid <= 28 ? classes[clsid + 1] : "");
+    sprintf(fileExt, ".%s", clsid >= -1 && clsid + 1 < (int)(sizeof classes / sizeof *classes) ? classes[clsid + 1] : "");
 }
 
 static void objectFile(int clsid, const char *name, char *file)
@@ -548,7 +546,7 @@ int PerunEngineCloseFileFind(void)
 int PerunEngineGetFirstFile(int fsp, char *path)
 {
     PerunEngineCloseFileFind();
-    if (fsp < 0 || fsp > 24 || !(search = opendir(folders[fsp])))
+    if (fsp < 0 || fsp >= (int)(sizeof folders / sizeof *folders) || !(search = opendir(folders[fsp])))
         return -1;
     return nextFile(path);
 }
