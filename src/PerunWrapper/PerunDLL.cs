@@ -235,8 +235,7 @@ namespace PerunWrapper
         {
             get
             {
-                PTCLSID clsid = PE_GetSelectedObjectCLSID();
-                return clsid;
+                return PE_GetSelectedObjectCLSID();
             }
         }
 
@@ -374,34 +373,27 @@ namespace PerunWrapper
 
         public static int LoadLevel(string path)
         {
-
-            int ret = PE_LoadLevel(path);
-
-            return ret;
+            return PE_LoadLevel(path);
         }
 
         public static int SetCursorPos(int x, int y)
         {
-            int ret = PE_SetCursorPos(x, y);
-            return ret;
+            return PE_SetCursorPos(x, y);
         }
 
         public static int CameraMove(CAMERAMOVE cm, float amount)
         {
-            int ret = PE_CameraMove((int)cm, amount);
-            return ret;
+            return PE_CameraMove((int)cm, amount);
         }
 
         public static int Click(int x, int y, int modifier)
         {
-            int ret = PE_Click(x, y, modifier);
-            return ret;
+            return PE_Click(x, y, modifier);
         }
 
         public static int ShowMic([MarshalAs(UnmanagedType.U1)] bool bl)
         {
-            int ret = PE_ShowMic(bl);
-            return ret;
+            return PE_ShowMic(bl);
         }
 
         /// <summary>
@@ -409,8 +401,7 @@ namespace PerunWrapper
         /// </summary>
         public static unsafe int Render([MarshalAs(UnmanagedType.U1)] bool bl)
         {
-            int ret = PE_Render(bl, null);
-            return ret;
+            return PE_Render(bl, null);
         }
 
         public static void UpdateViewportSize()
@@ -420,8 +411,7 @@ namespace PerunWrapper
 
         public static int LoadGeometry(string geom)
         {
-            int ret = PE_LoadGeometry(geom);
-            return ret;
+            return PE_LoadGeometry(geom);
         }
 
         public static void LookAtNextNode()
@@ -516,8 +506,7 @@ namespace PerunWrapper
 
         public static float GetMapHeight(float x, float y)
         {
-            float ret = PE_GetMapHeight(x, y);
-            return ret;
+            return PE_GetMapHeight(x, y);
         }
 
         public static unsafe void WordToScreen(float* x, float* y)
