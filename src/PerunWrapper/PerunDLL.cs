@@ -217,7 +217,7 @@ namespace PerunWrapper
         {
             get
             {
-                PTCLSID clsid = new PTCLSID();
+                PTCLSID clsid = PTCLSID.CLSID_NOMATTER;
                 PE_GetPropertyCLSID(ref clsid);
                 return clsid;
             }
@@ -346,7 +346,7 @@ namespace PerunWrapper
         /// </summary>
         public enum PVIEWPORTTYPE
         {
-            PVT_FORCE_ULONG = 2147483647,
+            PVT_FORCE_ULONG = int.MaxValue,
             PVT_RIGHT = 8,
             PVT_LEFT = 7,
             PVT_BOTTOM = 6,
