@@ -361,7 +361,7 @@ namespace PerunWrapper
         /// The handle is read here, so the control's native window is created at this point if it
         /// does not yet exist.
         /// </summary>
-        public static int InitEngine(Control ctrl, [MarshalAs(UnmanagedType.U1)] bool fullScreen, [MarshalAs(UnmanagedType.U1)] bool editMode)
+        public static int InitEngine(Control ctrl, bool fullScreen, bool editMode)
         {
             return PE_Init((int)ctrl.Handle, fullScreen, editMode);
         }
@@ -391,7 +391,7 @@ namespace PerunWrapper
             return PE_Click(x, y, modifier);
         }
 
-        public static int ShowMic([MarshalAs(UnmanagedType.U1)] bool bl)
+        public static int ShowMic(bool bl)
         {
             return PE_ShowMic(bl);
         }
@@ -399,7 +399,7 @@ namespace PerunWrapper
         /// <summary>
         /// The second native argument is always null from this wrapper.
         /// </summary>
-        public static unsafe int Render([MarshalAs(UnmanagedType.U1)] bool bl)
+        public static unsafe int Render(bool bl)
         {
             return PE_Render(bl, null);
         }
