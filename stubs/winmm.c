@@ -1,4 +1,4 @@
-/* Stand-in for Windows' winmm.dll, built as libwinmm.so: only timeGetTime, which Module.cs calls.
+/* Stand-in for Windows' winmm.dll, built as libwinmm.so: only timeGetTime, which SceneClock.cs calls.
    Milliseconds from a monotonic clock, wrapping as a 32-bit count does. */
 #include <time.h>
 

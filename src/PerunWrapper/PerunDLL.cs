@@ -462,10 +462,10 @@ namespace PerunWrapper
         {
             // Bit 1 of initFlags marks that the start time was captured, so it is taken only once,
             // on the first call.
-            if ((Module.initFlags & 1) == 0)
+            if ((SceneClock.initFlags & 1) == 0)
             {
-                Module.initFlags = Module.initFlags | 1;
-                Module.startTime = Module.timeGetTime();
+                SceneClock.initFlags = SceneClock.initFlags | 1;
+                SceneClock.startTime = SceneClock.timeGetTime();
             }
 
             if (FrameTime != 0)
@@ -477,7 +477,7 @@ namespace PerunWrapper
                 // Milliseconds since the first call; uint subtraction stays correct across a
                 // timeGetTime wrap as long as under about 49.7 days pass between the two reads.
                 // Example: start 1000, now 3500 gives 2500, passed as 2.5.
-                FrameTime = Module.timeGetTime() - Module.startTime;
+                FrameTime = SceneClock.timeGetTime() - SceneClock.startTime;
                 // Scales milliseconds to seconds, so the engine receives total elapsed time, not a
                 // per-frame delta, in this branch.
                 PE_SceneUpdate(FrameTime * 0.001f);

@@ -5,7 +5,7 @@ using System.Security;
 /// <summary>
 /// Shared state for SceneUpdate's wall-clock fallback.
 /// </summary>
-internal class Module
+internal class SceneClock
 {
     /// <summary>
     /// Bit 1 set once startTime has been recorded.
