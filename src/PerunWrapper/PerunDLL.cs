@@ -243,7 +243,7 @@ namespace PerunWrapper
         public delegate void ObjectSelectionChangedHandlerRoutine();
 
         /// <summary>
-        /// Set by StartEngine but never read in the shown code.
+        /// Set by StartEngine but never read.
         /// </summary>
         private static bool initialised = false;
         private static string oldSelectedObjectName;
