@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -18,6 +17,6 @@ internal class SceneClock
 
     [DllImport("winmm.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern UInt32 timeGetTime();
+    public static extern uint timeGetTime();
 
 }

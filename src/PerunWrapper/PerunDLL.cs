@@ -464,7 +464,7 @@ namespace PerunWrapper
             // on the first call.
             if ((SceneClock.initFlags & 1) == 0)
             {
-                SceneClock.initFlags = SceneClock.initFlags | 1;
+                SceneClock.initFlags |= 1;
                 SceneClock.startTime = SceneClock.timeGetTime();
             }
 
